@@ -67,6 +67,15 @@ public sealed partial class MainWindow : Window
 
     private void MainWindow_Closed(object sender, WindowEventArgs args)
     {
+        // With "Minimize to tray" on, closing hides the window and the tray icon brings it back;
+        // only Exit from the tray ends the app.
+        if (App.Current.MinimizeToTray && !App.Current.IsExiting)
+        {
+            args.Handled = true;
+            _appWindow?.Hide();
+            return;
+        }
+
         // Unhooking the event and disposing the view model stops a late sync from touching
         // controls after the window is gone.
         _updateTimer?.Stop();
@@ -254,6 +263,18 @@ public sealed partial class MainWindow : Window
     {
         StatusPanel.Visibility = Visibility.Collapsed;
         SettingsPanel.Visibility = Visibility.Visible;
+        StartWithWindowsToggle.IsOn = App.Current.StartWithWindows;
+        MinimizeToTrayToggle.IsOn = App.Current.MinimizeToTray;
+    }
+
+    private void StartWithWindowsToggle_Toggled(object sender, RoutedEventArgs e)
+    {
+        App.Current.StartWithWindows = StartWithWindowsToggle.IsOn;
+    }
+
+    private void MinimizeToTrayToggle_Toggled(object sender, RoutedEventArgs e)
+    {
+        App.Current.MinimizeToTray = MinimizeToTrayToggle.IsOn;
     }
 
     private void BackFromSettings_Click(object sender, RoutedEventArgs e)

@@ -126,6 +126,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             StopMonitoring();
             StopCloudSync();
+            _cloudSyncService.Reset();
             await _authService.SignOutAsync();
 
             UserEmail = null;

@@ -9,6 +9,7 @@ public class MainViewModelTests
     [Fact]
     public async Task SignInIsRefusedWithoutAnActiveLicence()
     {
+        File.Delete(TestSupport.SessionPath);
         using var viewModel = new MainViewModel();
 
         var invalid = await Assert.ThrowsAsync<AuthException>(() => viewModel.VerifyEmailAsync("not-an-email"));

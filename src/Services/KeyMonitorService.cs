@@ -17,6 +17,7 @@ public class KeyMonitorService : IDisposable
     private readonly StatsService _statsService;
     // Held in a field so the delegate that Windows calls is not collected while the hook is installed.
     private readonly LowLevelKeyboardProc _hookProc;
+    private readonly Dictionary<string, string> _appNames = new();
     private IntPtr _hookHandle;
     private bool _disposed;
 
@@ -63,20 +64,28 @@ public class KeyMonitorService : IDisposable
         return CallNextHookEx(_hookHandle, nCode, wParam, lParam);
     }
 
-    private static (string BundleId, string AppName) GetForegroundApp()
+    private (string BundleId, string AppName) GetForegroundApp()
     {
         GetWindowThreadProcessId(GetForegroundWindow(), out var processId);
         using var process = Process.GetProcessById((int)processId);
         var bundleId = process.ProcessName;
+        // Reading the executable's description is slow, so it is read once per app.
+        if (!_appNames.TryGetValue(bundleId, out var appName))
+            _appNames[bundleId] = appName = ReadAppName(process);
+        return (bundleId, appName);
+    }
+
+    private static string ReadAppName(Process process)
+    {
         try
         {
             var description = process.MainModule?.FileVersionInfo.FileDescription;
-            return (bundleId, string.IsNullOrWhiteSpace(description) ? bundleId : description);
+            return string.IsNullOrWhiteSpace(description) ? process.ProcessName : description;
         }
         catch (Exception)
         {
             // Elevated processes deny access to their modules; the process name stands in.
-            return (bundleId, bundleId);
+            return process.ProcessName;
         }
     }
 

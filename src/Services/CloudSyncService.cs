@@ -30,11 +30,11 @@ public class CloudSyncService : IDisposable
     private Dictionary<string, string> _remoteAppRegistry = new();
 
     public long RemoteTodayTotal => _remoteTodayTotal;
-    public Dictionary<string, long> RemoteHistory => _remoteHistory;
-    public Dictionary<int, long> RemoteHourly => _remoteHourly;
-    public Dictionary<int, Dictionary<string, RemoteAppCount>> RemoteAppHourly => _remoteAppHourly;
-    public Dictionary<string, Dictionary<string, RemoteAppCount>> RemoteAppDaily => _remoteAppDaily;
-    public Dictionary<string, string> RemoteAppRegistry => _remoteAppRegistry;
+    public Dictionary<string, long> RemoteHistory { get { lock (_lock) return new(_remoteHistory); } }
+    public Dictionary<int, long> RemoteHourly { get { lock (_lock) return new(_remoteHourly); } }
+    public Dictionary<int, Dictionary<string, RemoteAppCount>> RemoteAppHourly { get { lock (_lock) return new(_remoteAppHourly); } }
+    public Dictionary<string, Dictionary<string, RemoteAppCount>> RemoteAppDaily { get { lock (_lock) return new(_remoteAppDaily); } }
+    public Dictionary<string, string> RemoteAppRegistry { get { lock (_lock) return new(_remoteAppRegistry); } }
     public event EventHandler<long>? TodayTotalUpdated;
     public event EventHandler<List<DeviceInfo>>? DevicesUpdated;
     public event EventHandler<SyncCompletedEventArgs>? SyncCompleted;
@@ -295,7 +295,7 @@ public class CloudSyncService : IDisposable
                 }
             }
         }
-        catch { }
+        catch (JsonException) { }
     }
 
     private async Task DownloadHistoryAsync(string email)
@@ -325,7 +325,7 @@ public class CloudSyncService : IDisposable
                 }
             }
         }
-        catch { }
+        catch (JsonException) { }
     }
 
     private async Task DownloadHourlyAsync(string email)
@@ -352,7 +352,7 @@ public class CloudSyncService : IDisposable
                 }
             }
         }
-        catch { }
+        catch (JsonException) { }
     }
 
     private async Task UploadAppCountsAsync(string day, string email)
@@ -439,7 +439,7 @@ public class CloudSyncService : IDisposable
                 }
             }
         }
-        catch { }
+        catch (JsonException) { }
     }
 
     private async Task DownloadAppDailyAsync(string email)
@@ -476,7 +476,7 @@ public class CloudSyncService : IDisposable
                 }
             }
         }
-        catch { }
+        catch (JsonException) { }
     }
 
     private async Task DownloadAppRegistryAsync(string email)
@@ -503,7 +503,7 @@ public class CloudSyncService : IDisposable
                 }
             }
         }
-        catch { }
+        catch (JsonException) { }
     }
 
     private async Task RegisterDeviceAsync(string email)
@@ -542,7 +542,7 @@ public class CloudSyncService : IDisposable
                 return JsonSerializer.Deserialize<List<DeviceInfo>>(json) ?? new List<DeviceInfo>();
             }
         }
-        catch { }
+        catch (JsonException) { }
         return new List<DeviceInfo>();
     }
 

@@ -31,6 +31,32 @@ public class CloudSyncServiceTests
         Assert.Equal(3, sync.RemoteHourly[hour]);
         Assert.Equal(2, sync.RemoteAppHourly[hour]["notepad"].Count);
         Assert.Equal("Visual Studio Code", sync.RemoteAppRegistry["code"]);
+
+        // The figures a caller holds stay whole while a later sync clears and refills them.
+        var history = sync.RemoteHistory;
+        sync.Reset();
+        Assert.Equal(3, history[today]);
+        File.Delete(TestSupport.SessionPath);
+    }
+
+    [Fact]
+    public async Task SyncIsReportedFailedWhileTheServerIsUnreachable()
+    {
+        TestSupport.SaveSession(TestSupport.NewEmail());
+        using var auth = new AuthService();
+        using var stats = new StatsService();
+        stats.Initialize(auth.CurrentEmail!);
+        var supabaseUrl = Environment.GetEnvironmentVariable("SUPABASE_URL");
+        // Nothing listens on the discard port.
+        Environment.SetEnvironmentVariable("SUPABASE_URL", "http://127.0.0.1:9");
+        using var sync = new CloudSyncService(stats, auth);
+        Environment.SetEnvironmentVariable("SUPABASE_URL", supabaseUrl);
+        SyncCompletedEventArgs? completed = null;
+        sync.SyncCompleted += (_, e) => completed = e;
+
+        await sync.TriggerFullSyncAsync();
+
+        Assert.False(completed?.Success);
         File.Delete(TestSupport.SessionPath);
     }
 }

@@ -231,9 +231,13 @@ public class CloudSyncService : IDisposable
             req.Headers.Add("Authorization", $"Bearer {_supabaseKey}");
             req.Headers.Add("Prefer", "resolution=merge-duplicates");
             req.Content = JsonContent.Create(payload);
-            await _httpClient.SendAsync(req);
+            (await _httpClient.SendAsync(req)).EnsureSuccessStatusCode();
         }
-        catch { }
+        catch
+        {
+            // Marked dirty again, so the next sync uploads the day.
+            lock (_lock) { _dirtyDays.Add(day); }
+        }
     }
 
     private async Task<long> FetchDeviceCountAsync(string day, string email)

@@ -512,12 +512,11 @@ public class CloudSyncService : IDisposable
 
     private async Task RegisterDeviceAsync(string email)
     {
-        var deviceName = Environment.MachineName;
         var payload = new
         {
             customer_email = email,
             device_id = _deviceId,
-            device_name = deviceName,
+            device_name = Environment.MachineName,
             last_seen_at = DateTimeOffset.Now.ToString("o"),
         };
         try

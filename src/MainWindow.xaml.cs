@@ -97,7 +97,6 @@ public sealed partial class MainWindow : Window
         {
             // On failure the auth panel stays visible, as it is the panel shown at start.
             Debug.WriteLine($"Error checking session: {ex.Message}");
-            // Stay on auth view if session check fails
         }
     }
 
